@@ -96,7 +96,7 @@ internal sealed class OnlinePackageAuthorizationClient : IPackageAuthorizationCl
         public required string ManifestJson { get; init; }
     }
 
-    private sealed class ErrorBody
+    internal sealed class ErrorBody
     {
         public string? Code { get; init; }
     }

@@ -1,4 +1,4 @@
-using ZalraVio.Launcher.Core;
+using ZalraVio.Launcher;
 
 namespace ZalraVio.Launcher.App;
 
@@ -58,4 +58,12 @@ internal sealed class TransferLicenseApplication
             result.Code,
             result.Message);
     }
+}
+
+internal enum TransferApplicationOutcome
+{
+    Applied,
+    AlreadyApplied,
+    Canceled,
+    Failed
 }

@@ -17,7 +17,8 @@ public enum LicenseStatus
     Expired,
     Suspended,
     Revoked,
-    MissingEntitlement
+    MissingEntitlement,
+    StorageError
 }
 
 public static class ZalraVioLicenseContract

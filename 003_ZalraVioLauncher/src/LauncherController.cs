@@ -64,7 +64,7 @@ public sealed class LauncherController
             if (string.IsNullOrWhiteSpace(json)) return ActivationRequired(LicenseStatus.MissingLicense, "ยังไม่ได้เปิดใช้งาน License");
             return FromValidation(Validate(json));
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException or PlatformNotSupportedException)
         {
             return Fatal("LIC-014", $"ไม่สามารถอ่านข้อมูลเครื่องหรือ License ได้: {exception.Message}");
         }
@@ -77,7 +77,7 @@ public sealed class LauncherController
         if (string.IsNullOrWhiteSpace(_machineId)) return Initialize();
         if (!_decoder.TryDecode(activationCode, out var json, out var decodeError))
         {
-            return ActivationRequired(LicenseStatus.MalformedLicense, decodeError);
+            return ActivationRequired(LicenseStatus.InvalidDocument, decodeError);
         }
         // Validation runs before the write so the existing license file is only replaced by one
         // that passes every check.
@@ -179,15 +179,15 @@ public sealed class LauncherController
     /// </summary>
     private static string ThaiMessage(LicenseValidationResult result) => result.Status switch
     {
-        LicenseStatus.BoundToDifferentDevice => "License นี้เป็นของเครื่องอื่น",
+        LicenseStatus.MachineMismatch => "License นี้เป็นของเครื่องอื่น",
         LicenseStatus.InvalidSignature => "ลายเซ็น License ไม่ถูกต้องหรือข้อมูลถูกแก้ไข",
-        LicenseStatus.UnknownKeyId => "ไม่รู้จัก Signing Key ของ License นี้",
+        LicenseStatus.UnknownSigningKey => "ไม่รู้จัก Signing Key ของ License นี้",
         LicenseStatus.Suspended => "License ถูกระงับการใช้งาน",
         LicenseStatus.Revoked => "License ถูกยกเลิกแล้ว",
         LicenseStatus.Expired => "License หมดอายุแล้ว",
         LicenseStatus.NotYetValid => "License ยังไม่ถึงเวลาเริ่มใช้งาน",
-        LicenseStatus.WrongProduct => "License ไม่ตรงกับผลิตภัณฑ์ ZalraVio รุ่นนี้",
-        LicenseStatus.EntitlementMissing => "License ไม่มีสิทธิ์เปิดใช้งานโปรแกรมหลัก",
+        LicenseStatus.ProductMismatch => "License ไม่ตรงกับผลิตภัณฑ์ ZalraVio รุ่นนี้",
+        LicenseStatus.MissingEntitlement => "License ไม่มีสิทธิ์เปิดใช้งานโปรแกรมหลัก",
         _ => "Activation Code หรือ License ไม่ถูกต้อง",
     };
 }

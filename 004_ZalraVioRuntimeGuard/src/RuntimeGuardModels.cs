@@ -16,3 +16,30 @@ public sealed record RuntimeGuardDecision(bool IsAuthorized, string Code, string
 public sealed record RuntimeAuthorizationRequest(string ProductId, string CurrentVersion, string MachineId, string ApplicationId, string LicenseDocument, string? ActionId = null);
 
 public sealed record RuntimeAuthorizationResponse(bool IsAuthorized, string Code, string Message, string? LicenseId = null, DateTimeOffset? AuthorizedAt = null);
+
+public enum RuntimeAccessState
+{
+    Stopped,
+    Checking,
+    Authorized,
+    NetworkGrace,
+    Locked
+}
+
+public interface IRuntimeClock
+{
+    DateTimeOffset UtcNow { get; }
+}
+
+/// <summary>
+/// Returns null when there is no licence file.
+/// </summary>
+public interface IRuntimeLicenseReader
+{
+    string? Read(string path);
+}
+
+public interface IRuntimeMachineIdProvider
+{
+    string GetMachineId();
+}

@@ -16,7 +16,8 @@ public interface IPackageAuthorizationClient
 }
 
 /// <summary>
-/// Runs a full installer, writing its log to logPath; the result reports success.
+/// Runs a full installer, writing its log to logPath; the result reports whether a restart is
+/// needed, and a failure throws.
 /// </summary>
 public interface IFullPackageInstallerRunner
 {

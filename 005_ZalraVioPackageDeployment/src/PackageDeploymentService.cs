@@ -13,8 +13,8 @@ public sealed class PackageDeploymentService(
 {
     /// <summary>
     /// Authorizes, verifies the signed manifest, obtains the payload (from cache or download), and
-    /// applies it in one transaction; every failure becomes a Failed result rather than an
-    /// exception.
+    /// applies it in one transaction; a refused authorization or manifest throws, and every later
+    /// failure becomes a Failed result rather than an exception.
     /// </summary>
     public async Task<PackageDeploymentResult> DownloadAndInstallAsync(
         PackageAuthorizationRequest request,
@@ -22,9 +22,9 @@ public sealed class PackageDeploymentService(
         CancellationToken cancellationToken,
         string? expectedVersion = null)
     {
-        progress.Report(new DeploymentProgress(DeploymentStage.CheckingForUpdates, "Checking authorization..."));
+        progress.Report(new DeploymentProgress(DeploymentStage.Authorizing, "Checking authorization..."));
         var grant = await authorizationClient.AuthorizeAsync(request, cancellationToken).ConfigureAwait(false);
-        var payload = manifestVerifier.VerifyAndParse(grant.Manifest);
+        var payload = manifestVerifier.Verify(grant.ManifestJson, request.ProductId);
         // An expected version guards against the server granting a different release than the one
         // the caller reviewed.
         if (expectedVersion is not null &&
@@ -32,16 +32,14 @@ public sealed class PackageDeploymentService(
             throw new PackageDeploymentException("PKG-002", "Signed manifest version does not match the reviewed version.");
         // A payload counts as a full-package sidecar if it declares the full type or carries the
         // setup executable anywhere in its file list.
-        var fullPackageSidecar = payload.PackageType == FullPackageIdentity.PackageType ||
+        var fullPackageSidecar = payload.PackageType == PackageContract.FullPackageType ||
                                  payload.Files.Any(file =>
                                      string.Equals(SafePackagePath.Normalize(file.Path),
                                          "ZalraVioFullSetup.exe", StringComparison.OrdinalIgnoreCase));
-        // A license renewal always goes through the normal download path, even for full packages.
-        var useFullPackageFlow = request.LocalLicenseBearerToken is null &&
-                                 (payload.PackageType == FullPackageIdentity.PackageType || fullPackageSidecar);
+        var useFullPackageFlow = payload.PackageType == PackageContract.FullPackageType || fullPackageSidecar;
         // The setup executable may only appear once, and only inside a manifest declaring the full
         // package type.
-        if (fullPackageSidecar && (payload.PackageType != FullPackageIdentity.PackageType ||
+        if (fullPackageSidecar && (payload.PackageType != PackageContract.FullPackageType ||
                                    payload.Files.Count(file =>
                                        string.Equals(SafePackagePath.Normalize(file.Path),
                                            "ZalraVioFullSetup.exe", StringComparison.OrdinalIgnoreCase)) !=
@@ -52,40 +50,26 @@ public sealed class PackageDeploymentService(
         // outcome.
         var session = SafeSessionRoot(workingRoot);
         var downloadPath = Path.Combine(session, "package.zip");
-        string extracted;
+        var extracted = Path.Combine(session, "extract");
         CachedFullPackage? verifiedCache = null;
         DeploymentStage? failStage = null;
         try
         {
             if (useFullPackageFlow)
             {
-                CachedFullPackage? cached;
-                DeploymentProgress availabilityProgress;
-                if (request.FullPackageConsent is { } consent)
-                {
-                    // Consent forces a cache refresh; without consent the cache is only reused
-                    // when both version and archive hash match the signed manifest.
-                    cached = fullPackageCache.Refresh(consent);
-                    availabilityProgress = new DeploymentProgress(
-                        DeploymentStage.CheckingForUpdates,
-                        "Refreshing the isolated Full Package release...");
-                }
-                else
-                {
-                    cached = fullPackageCache.TryGetMatching(payload.Version, payload.ArchiveSha256);
-                    availabilityProgress = new DeploymentProgress(
-                        DeploymentStage.CheckingForUpdates,
-                        cached is null
-                            ? "Checking Full Package availability..."
-                            : "Checking the isolated Full Package cache...");
-                }
-
-                progress.Report(availabilityProgress);
-                if (cached is not null)
+                // The last-good installer is reused only when it holds the signed version;
+                // otherwise the full package is downloaded and extracted.
+                var cached = fullPackageCache.TryLoad();
+                progress.Report(new DeploymentProgress(
+                    DeploymentStage.Authorizing,
+                    cached is null
+                        ? "Checking Full Package availability..."
+                        : "Checking the isolated Full Package cache..."));
+                string installerPath;
+                if (cached is not null && string.Equals(cached.Version, payload.Version, StringComparison.Ordinal))
                 {
                     verifiedCache = cached;
-                    var reused = cached.Value;
-                    extracted = reused.ExtractedPayloadRoot;
+                    installerPath = cached.InstallerPath;
                     progress.Report(new DeploymentProgress(
                         DeploymentStage.Verifying,
                         $"The server Full Package is unchanged. Local Full Package v{payload.Version} is ready."));
@@ -94,8 +78,25 @@ public sealed class PackageDeploymentService(
                 {
                     downloadPath = await downloader
                         .DownloadAsync(grant, payload, downloadPath, progress, cancellationToken).ConfigureAwait(false);
-                    extracted = extractor.Extract(downloadPath, Path.Combine(session, "extract"));
+                    failStage = DeploymentStage.Verifying;
+                    extractor.Extract(downloadPath, extracted, payload);
+                    installerPath = SafePackagePath.Under(extracted, PackageContract.FullInstallerFileName);
                 }
+
+                progress.Report(new DeploymentProgress(DeploymentStage.Installing, "Running the Full Package Installer..."));
+                failStage = DeploymentStage.Installing;
+                var needsRestart = await fullPackageInstallerRunner
+                    .InstallAsync(installerPath, Path.Combine(session, "full-setup.log"), cancellationToken)
+                    .ConfigureAwait(false);
+                // Only a freshly downloaded installer that succeeded becomes the last-good copy.
+                if (verifiedCache is null)
+                    fullPackageCache.Promote(installerPath, grant.ManifestJson);
+                return new PackageDeploymentResult(
+                    needsRestart ? PackageDeploymentStatus.NeedsRestart : PackageDeploymentStatus.Succeeded,
+                    needsRestart
+                        ? "Full Package installed. Restart the computer to complete the installation."
+                        : "Full Package installed.",
+                    installedVersion: payload.Version);
             }
             else
             {
@@ -105,44 +106,30 @@ public sealed class PackageDeploymentService(
                 // download reports no stage.
                 failStage = DeploymentStage.Verifying;
                 progress.Report(new DeploymentProgress(DeploymentStage.Verifying, "Opening package archive..."));
-                extracted = extractor.Extract(downloadPath, Path.Combine(session, "extract"));
+                extractor.Extract(downloadPath, extracted, payload);
             }
 
-            progress.Report(new DeploymentProgress(DeploymentStage.ApplyingFiles, "Applying files..."));
-            failStage = DeploymentStage.ApplyingFiles;
-            var sentinels = new List<DeviceLicenseSentinel>();
-            if (request.LocalLicenseBearerToken is { } licenseBearerToken)
-            {
-                progress.Report(new DeploymentProgress(DeploymentStage.ApplyingFiles,
-                    "Renewing the local device license in the same transaction..."));
-                sentinels.Add(new DeviceLicenseSentinel(new Uri(request.LicenseBaseUrl ?? request.BaseUrl),
-                    licenseBearerToken, payload.Version));
-            }
-
-            // The license sentinel is passed into the same install so the renewal commits or rolls
-            // back with the files.
-            var previousVersion = installer.Install(extracted, installRoot, sentinels);
+            progress.Report(new DeploymentProgress(DeploymentStage.Installing, "Applying files..."));
+            failStage = DeploymentStage.Installing;
+            installer.Install(extracted, installRoot, Path.Combine(session, "backup"), payload);
             return new PackageDeploymentResult(
                 PackageDeploymentStatus.NeedsRestart,
-                request.LocalLicenseBearerToken is null
-                    ? "Update installed. Restart Package-managed applications to complete activation."
-                    : "Update and local device license renewal installed. Restart Package-managed applications to complete activation.",
-                previousVersion,
-                payload.Version);
+                "Update installed. Restart Package-managed applications to complete activation.",
+                installedVersion: payload.Version);
         }
         catch (PackageDeploymentException exception)
         {
             // A cached package that fed a failed install is evicted so the next attempt downloads
             // it again.
             if (verifiedCache is not null)
-                fullPackageCache.RemoveInvalid(verifiedCache.Value.Version);
+                fullPackageCache.RemoveInvalid(verifiedCache.Version);
             return new PackageDeploymentResult(PackageDeploymentStatus.Failed, exception.Message,
                 failedStage: failStage);
         }
         catch (Exception exception)
         {
             if (verifiedCache is not null)
-                fullPackageCache.RemoveInvalid(verifiedCache.Value.Version);
+                fullPackageCache.RemoveInvalid(verifiedCache.Version);
             return new PackageDeploymentResult(PackageDeploymentStatus.Failed,
                 "Update could not be completed safely.", exception.GetType().Name, failStage);
         }

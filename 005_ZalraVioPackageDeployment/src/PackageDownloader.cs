@@ -138,6 +138,18 @@ public sealed partial class PackageDownloader(HttpClient httpClient, PackageDown
             throw new PackageDeploymentException("NET-003", "Download URL is not authorized.");
     }
 
+    /// <summary>
+    /// Passing failures are retried, and a download that ended short resumes from the .partial
+    /// file; a size or hash mismatch, an unauthorized URL and the caller's cancellation never are.
+    /// </summary>
+    private static bool ShouldRetry(Exception exception) => exception switch
+    {
+        HttpRequestException or IOException => true,
+        TaskCanceledException { InnerException: TimeoutException } => true,
+        PackageDeploymentException { Code: "NET-002", Message: "Download ended before the signed archive size." } => true,
+        _ => false
+    };
+
     private static void TryDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); }

@@ -8,7 +8,7 @@ using System.Text.Json;
 /// </summary>
 public sealed class TransactionalPackageInstaller
 {
-    public PackageDeploymentResult Install(
+    public PackageInstallResult Install(
         string stagingRoot,
         string installRoot,
         string backupRoot,
@@ -74,7 +74,7 @@ public sealed class TransactionalPackageInstaller
             // Written after all files, so the version record never names a version whose files are
             // not all in place.
             WriteAtomic(versionPath, metadata);
-            return new PackageDeploymentResult(
+            return new PackageInstallResult(
                 manifest.Version,
                 Path.GetFullPath(installRoot),
                 replaced.Count,

@@ -114,6 +114,19 @@ public sealed class VerifiedFullPackageCache
     }
 
     /// <summary>
+    /// Evicts the last-good installer after it failed; a copy that now holds another version stays.
+    /// </summary>
+    public void RemoveInvalid(string version)
+    {
+        var lastGoodRoot = Path.Combine(Path.GetFullPath(cacheRoot), LastGoodDirectoryName);
+        if (!Directory.Exists(lastGoodRoot) || TryLoad() is { } current && current.Version != version)
+        {
+            return;
+        }
+        Directory.Delete(lastGoodRoot, recursive: true);
+    }
+
+    /// <summary>
     /// A rollback package must list exactly one file, the full installer, and the file on disk must
     /// match its size and hash.
     /// </summary>
