@@ -74,7 +74,7 @@ public sealed partial class PackageDownloader(HttpClient httpClient, PackageDown
                     throw new PackageDeploymentException("PKG-002", "Remaining byte count does not match the signed manifest size.");
 
                 await using var input = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-                var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 // The hash covers the whole archive, so bytes already on disk are fed in before
                 // the new ones.
                 if (existing > 0)

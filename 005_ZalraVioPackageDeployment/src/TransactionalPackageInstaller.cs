@@ -119,7 +119,7 @@ public sealed class TransactionalPackageInstaller
         {
             File.WriteAllText(temporary, content, new System.Text.UTF8Encoding(false));
             // Reopens the temp file only to flush it to disk before the move makes it visible.
-            using (var stream = new FileStream(temporary, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var stream = new FileStream(temporary, FileMode.Open, FileAccess.Write, FileShare.Read))
             {
                 stream.Flush(true);
             }
