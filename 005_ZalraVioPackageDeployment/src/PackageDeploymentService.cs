@@ -36,7 +36,6 @@ public sealed class PackageDeploymentService(
                                  payload.Files.Any(file =>
                                      string.Equals(SafePackagePath.Normalize(file.Path),
                                          "ZalraVioFullSetup.exe", StringComparison.OrdinalIgnoreCase));
-        var useFullPackageFlow = payload.PackageType == PackageContract.FullPackageType || fullPackageSidecar;
         // The setup executable may only appear once, and only inside a manifest declaring the full
         // package type.
         if (fullPackageSidecar && (payload.PackageType != PackageContract.FullPackageType ||
@@ -55,7 +54,7 @@ public sealed class PackageDeploymentService(
         DeploymentStage? failStage = null;
         try
         {
-            if (useFullPackageFlow)
+            if (fullPackageSidecar)
             {
                 // The last-good installer is reused only when it holds the signed version;
                 // otherwise the full package is downloaded and extracted.
